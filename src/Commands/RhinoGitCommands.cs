@@ -280,22 +280,6 @@ namespace RhinoGit.Core
     }
 }
 
-namespace RhinoGit.Models
-{
-    /// <summary>
-    /// Explicit values keep each relationship's number fixed if members are reordered.
-    /// </summary>
-    public enum LineageRelationship
-    {
-        Copy = 0,
-        BooleanPrimary = 1,
-        BooleanSecondary = 2,
-        Split = 3,
-        Join = 4,
-        Trim = 5
-    }
-}
-
 namespace RhinoGit.Storage
 {
     public interface IBlobStore

@@ -96,7 +96,7 @@ public sealed class CommitService : ICommitService
                     previousVersion?.ObjectType,
                     previousVersion?.LayerName,
                     previousVersion?.Name,
-                    isTombstone: true);
+                    IsTombstone: true);
 
                 var tombstoneChange = new ChangeRecord(
                     _idGenerator.NewId("chg"),
@@ -147,7 +147,8 @@ public sealed class CommitService : ICommitService
                 snapshot.BoundingBoxMax,
                 snapshot.ObjectType,
                 snapshot.LayerName,
-                snapshot.Name);
+                snapshot.Name,
+                IsTombstone: false);
 
             var changeRecord = new ChangeRecord(
                 _idGenerator.NewId("chg"),
@@ -181,8 +182,8 @@ public sealed class CommitService : ICommitService
             session.EndedUtc ?? _clock.UtcNow,
             session.CommandName,
             BuildCommitMessage(finalizedChanges),
-            AuthorName: null,
-            WorkingFilePath: doc.Path,
+            Author: null,
+            DocumentPath: doc.Path,
             ChangeCount: finalizedChanges.Count);
 
         // Lineage is built after the commit record exists because every edge is stamped with its

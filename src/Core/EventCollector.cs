@@ -240,7 +240,7 @@ public sealed class EventCollector : IDisposable
         var oldPid = _identityService.GetPersistentId(oldObj);
         // Passing the old PID lets a replaced object keep its history instead of receiving a new
         // identity.
-        var newPid = _identityService.EnsurePersistentId(doc, newObj, inheritFromPersistentId: oldPid, lineageParentRhinoObjectId: oldObj?.Id);
+        var newPid = _identityService.EnsurePersistentId(doc, newObj, preferredPersistentId: oldPid, ignoredDuplicateRhinoObjectId: oldObj?.Id);
 
         RecordChange(
             doc,
@@ -386,7 +386,7 @@ public sealed class EventCollector : IDisposable
                 // The identity must be inherited before the change rows are rewritten; if
                 // inheritance throws, the rows keep the added PID so the rows and the stored
                 // attribute stay consistent.
-                _ = _identityService.EnsurePersistentId(doc, newRhinoObj, inheritFromPersistentId: deletedPid);
+                _ = _identityService.EnsurePersistentId(doc, newRhinoObj, preferredPersistentId: deletedPid);
             }
             catch (Exception inheritEx)
             {
@@ -467,7 +467,7 @@ public sealed class EventCollector : IDisposable
 
         try
         {
-            _ = _identityService.EnsurePersistentId(doc, newRhinoObj, inheritFromPersistentId: preferred);
+            _ = _identityService.EnsurePersistentId(doc, newRhinoObj, preferredPersistentId: preferred);
         }
         catch (Exception ex)
         {
@@ -504,7 +504,7 @@ public sealed class EventCollector : IDisposable
         WriteDebug($"RhinoGit Debug: cross-session lineage carryover applied -> pid {ShortPid(preferred)}");
         if (_booleanLineageNotify())
         {
-            var prefixShort = CrossObjectLineageHelper.ShortPersistentId(preferred, prefixLength: 12);
+            var prefixShort = CrossObjectLineageHelper.ShortPersistentId(preferred, maxChars: 12);
             RhinoApp.WriteLine($"RhinoGit: Linked new geometry to carried-over history ({prefixShort}…). Command: {session.CommandName.TrimStart('_')}.");
         }
     }

@@ -896,8 +896,8 @@ public sealed class RevertService : IRevertService
                 conflict = new RevertCommitConflict(
                     PersistentId: change.PersistentId,
                     ObjectLabel: BuildObjectLabel(beforeVersion),
-                    CommitAfterVersionId: change.AfterVersionId!,
-                    CurrentVersionId: latestVersion.Id,
+                    AfterVersionInCommit: change.AfterVersionId!,
+                    CurrentVersion: latestVersion.Id,
                     Reason: $"object was modified after this commit (current version {ShortId(latestVersion.Id)} != commit's after-version {ShortId(change.AfterVersionId!)}).");
             }
 
@@ -957,8 +957,8 @@ public sealed class RevertService : IRevertService
             PersistentId: version.PersistentId,
             CommitId: version.CommitId,
             TimestampUtc: DateTime.MinValue,
-            Message: null,
-            EventType: version.ChangeType,
+            CommandName: null,
+            ChangeType: version.ChangeType,
             ObjectHash: version.ObjectHash,
             GeometryHash: version.GeometryHash,
             AttributesHash: version.AttributesHash,

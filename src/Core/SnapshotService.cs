@@ -150,24 +150,24 @@ public sealed class SnapshotService : ISnapshotService
             {
                 return new GeometryMetrics(
                     Kind: "Mesh",
-                    FaceCount: null,
-                    EdgeCount: null,
+                    BrepFaceCount: null,
+                    BrepEdgeCount: null,
                     Volume: null,
                     Area: null,
-                    VertexCount: mesh.Vertices.Count,
-                    PolygonCount: mesh.Faces.Count,
+                    MeshVertexCount: mesh.Vertices.Count,
+                    MeshFaceCount: mesh.Faces.Count,
                     CurveLength: null);
             }
             if (geometry is Curve curve)
             {
                 return new GeometryMetrics(
                     Kind: "Curve",
-                    FaceCount: null,
-                    EdgeCount: null,
+                    BrepFaceCount: null,
+                    BrepEdgeCount: null,
                     Volume: null,
                     Area: null,
-                    VertexCount: null,
-                    PolygonCount: null,
+                    MeshVertexCount: null,
+                    MeshFaceCount: null,
                     CurveLength: curve.GetLength());
             }
             if (geometry is Extrusion extrusion)
@@ -178,48 +178,48 @@ public sealed class SnapshotService : ISnapshotService
                 // returned. The temporary Brep is disposed on leaving the block.
                 return extrusionBrep is not null ? BuildBrepMetrics(extrusionBrep, kindOverride: "Extrusion") : new GeometryMetrics(
                     Kind: "Extrusion",
-                    FaceCount: null,
-                    EdgeCount: null,
+                    BrepFaceCount: null,
+                    BrepEdgeCount: null,
                     Volume: null,
                     Area: null,
-                    VertexCount: null,
-                    PolygonCount: null,
+                    MeshVertexCount: null,
+                    MeshFaceCount: null,
                     CurveLength: null);
             }
             if (geometry is Rhino.Geometry.Point)
             {
                 return new GeometryMetrics(
                     Kind: "Point",
-                    FaceCount: null,
-                    EdgeCount: null,
+                    BrepFaceCount: null,
+                    BrepEdgeCount: null,
                     Volume: null,
                     Area: null,
-                    VertexCount: null,
-                    PolygonCount: null,
+                    MeshVertexCount: null,
+                    MeshFaceCount: null,
                     CurveLength: null);
             }
             if (geometry is PointCloud pointCloud)
             {
                 return new GeometryMetrics(
                     Kind: "PointCloud",
-                    FaceCount: null,
-                    EdgeCount: null,
+                    BrepFaceCount: null,
+                    BrepEdgeCount: null,
                     Volume: null,
                     Area: null,
-                    VertexCount: pointCloud.Count,
-                    PolygonCount: null,
+                    MeshVertexCount: pointCloud.Count,
+                    MeshFaceCount: null,
                     CurveLength: null);
             }
             if (geometry is SubD subD)
             {
                 return new GeometryMetrics(
                     Kind: "SubD",
-                    FaceCount: null,
-                    EdgeCount: null,
+                    BrepFaceCount: null,
+                    BrepEdgeCount: null,
                     Volume: null,
                     Area: null,
-                    VertexCount: subD.Vertices.Count,
-                    PolygonCount: subD.Faces.Count,
+                    MeshVertexCount: subD.Vertices.Count,
+                    MeshFaceCount: subD.Faces.Count,
                     CurveLength: null);
             }
 
@@ -227,12 +227,12 @@ public sealed class SnapshotService : ISnapshotService
             // name as the kind.
             return new GeometryMetrics(
                 Kind: geometry.GetType().Name,
-                FaceCount: null,
-                EdgeCount: null,
+                BrepFaceCount: null,
+                BrepEdgeCount: null,
                 Volume: null,
                 Area: null,
-                VertexCount: null,
-                PolygonCount: null,
+                MeshVertexCount: null,
+                MeshFaceCount: null,
                 CurveLength: null);
         }
         catch
@@ -283,12 +283,12 @@ public sealed class SnapshotService : ISnapshotService
 
         return new GeometryMetrics(
             Kind: kindOverride ?? "Brep",
-            FaceCount: faceCount,
-            EdgeCount: edgeCount,
+            BrepFaceCount: faceCount,
+            BrepEdgeCount: edgeCount,
             Volume: volume,
             Area: area,
-            VertexCount: null,
-            PolygonCount: null,
+            MeshVertexCount: null,
+            MeshFaceCount: null,
             CurveLength: null);
     }
 

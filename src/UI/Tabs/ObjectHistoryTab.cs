@@ -6,6 +6,8 @@ using RhinoGit.Core;
 using RhinoGit.Models;
 using RhinoGit.Storage;
 using RhinoGit.UI;
+using Environment = System.Environment;
+using Font = Eto.Drawing.Font;
 
 namespace RhinoGit.UI.Tabs;
 

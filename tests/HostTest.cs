@@ -1,0 +1,80 @@
+using Rhino;
+using Rhino.Commands;
+using Rhino.Geometry;
+using Rhino.PlugIns;
+using RhinoGit;
+using RhinoGit.Storage;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RhinoGit.Tests;
+
+/// <summary>
+/// Starts the host stand-in and loads the plug-in as Rhino would, captures the command line, and gives
+/// each test its own folder for saved documents. The host state is static, so tests run one at a time.
+/// </summary>
+public abstract class HostTest : IDisposable
+{
+    private readonly TextWriter _previousOut = Console.Out;
+    private readonly StringWriter _commandLine = new();
+
+    protected HostTest()
+    {
+        Console.SetOut(_commandLine);
+        RhinoHost.Start();
+        LoadResult = RhinoHost.LoadPlugIn(typeof(RhinoGitPlugin).Assembly, out var message);
+        LoadMessage = message;
+        Folder = Directory.CreateTempSubdirectory("rhinogit-tests-").FullName;
+        Command.EndCommand += (_, e) => LastResult = e.CommandResult;
+    }
+
+    protected LoadReturnCode LoadResult { get; }
+
+    protected string LoadMessage { get; }
+
+    protected string Folder { get; }
+
+    protected Result? LastResult { get; private set; }
+
+    protected static RhinoGitPlugin Plugin => RhinoGitPlugin.Instance!;
+
+    protected RhinoDoc OpenSaved(string name = "model.3dm") => RhinoDoc.Open(Path.Combine(Folder, name));
+
+    protected static RhinoGitPaths PathsOf(RhinoDoc doc) => RhinoGitPaths.ForDocument(doc.Path!);
+
+    /// <summary>Runs a command as typed on the command line and returns what it printed.</summary>
+    protected string Run(string script)
+    {
+        var start = _commandLine.GetStringBuilder().Length;
+        RhinoApp.RunScript(script, false);
+        return _commandLine.ToString()[start..];
+    }
+
+    /// <summary>Runs a user command of the host (Box, Move, BooleanUnion...) that makes the given edits.</summary>
+    protected string Edit(string commandName, Action<RhinoDoc> edits)
+    {
+        var start = _commandLine.GetStringBuilder().Length;
+        RhinoHost.RunCommand(commandName, doc =>
+        {
+            edits(doc);
+            return Result.Success;
+        });
+        return _commandLine.ToString()[start..];
+    }
+
+    protected static Brep Box(double size, double x = 0)
+        => Brep.CreateFromBox(new BoundingBox(new Point3d(x, 0, 0), new Point3d(x + size, size, size)));
+
+    public void Dispose()
+    {
+        RhinoHost.Shutdown();
+        Console.SetOut(_previousOut);
+        try
+        {
+            Directory.Delete(Folder, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
