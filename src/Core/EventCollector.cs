@@ -297,8 +297,8 @@ public sealed class EventCollector : IDisposable
             return;
         }
         // A single change can never hold both a delete and an add, so sessions with fewer than two
-        // changes skip pairing and carryover entirely, including applying a pending carryover.
-        if (session.Changes.Count < 2)
+        // changes skip pairing, unless a pending carryover may attach to their one add.
+        if (session.Changes.Count < 2 && _lineageCarryover is null)
         {
             return;
         }
