@@ -12,9 +12,7 @@ public static class RhinoHost
     private static readonly List<PlugIn> PlugIns = new();
 
     /// <summary>Prepares the host: the headless Eto platform and its Application.</summary>
-    public static void Start()
-    {
-    }
+    public static void Start() => UI.HeadlessPlatform.Initialize();
 
     /// <summary>Creates the plug-in class found in the assembly, registers its commands and calls its load.</summary>
     public static LoadReturnCode LoadPlugIn(Assembly assembly, out string errorMessage)

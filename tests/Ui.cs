@@ -1,0 +1,57 @@
+using Eto.Forms;
+using Rhino;
+using Rhino.UI;
+using RhinoGit.UI;
+
+namespace RhinoGit.Tests;
+
+/// <summary>Finds the open panel's controls the way a user would see them: by their text.</summary>
+internal static class Ui
+{
+    public static RhinoGitPanel Panel(RhinoDoc doc) => (RhinoGitPanel)Panels.GetPanel(RhinoGitPanel.PanelId, doc)!;
+
+    public static string Text(RhinoDoc doc) => HeadlessPlatform.Describe(Panel(doc));
+
+    public static Button Button(RhinoDoc doc, string text) => All<Button>(Panel(doc)).First(b => b.Text == text);
+
+    public static CheckBox CheckBox(RhinoDoc doc, string textStart) => All<CheckBox>(Panel(doc)).First(c => c.Text.StartsWith(textStart, StringComparison.Ordinal));
+
+    /// <summary>The grids of the visible tab, top first.</summary>
+    public static GridView Grid(RhinoDoc doc, int index = 0) => All<GridView>(Panel(doc)).ElementAt(index);
+
+    public static RadioButtonList DisplayModes(RhinoDoc doc) => All<RadioButtonList>(Panel(doc)).First();
+
+    private static IEnumerable<T> All<T>(Control control) where T : Control
+    {
+        if (!control.Visible)
+        {
+            yield break;
+        }
+
+        if (control is T match)
+        {
+            yield return match;
+        }
+
+        if (control is TabControl tabs)
+        {
+            control = tabs.SelectedPage;
+        }
+
+        if (control is not Container container)
+        {
+            yield break;
+        }
+
+        var children = container is Eto.Forms.Panel { Content: { } content } && container is not StackLayout and not DynamicLayout
+            ? new[] { content }
+            : container.Controls;
+        foreach (var child in children)
+        {
+            foreach (var found in All<T>(child))
+            {
+                yield return found;
+            }
+        }
+    }
+}
