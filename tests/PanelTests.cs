@@ -16,8 +16,7 @@ public sealed class PanelTests : HostTest
         var text = Ui.Text(doc);
         Assert.Contains("Object History | Timeline | <Status>", text);
         Assert.Contains("Repository not initialized", text);
-        Assert.Contains("[Initialize repository]" + Environment.NewLine, text);
-        Assert.Contains("[Open repository folder] (disabled)", text);
+        Assert.Contains("[Refresh]  [Initialize repository]  [Open repository folder] (disabled)", text);
         Assert.Contains("Path  " + doc.Path, text);
     }
 

@@ -19,7 +19,8 @@ internal static class Ui
     /// <summary>The grids of the visible tab, top first.</summary>
     public static GridView Grid(RhinoDoc doc, int index = 0) => All<GridView>(Panel(doc)).ElementAt(index);
 
-    public static RadioButtonList DisplayModes(RhinoDoc doc) => All<RadioButtonList>(Panel(doc)).First();
+    /// <summary>Clicks the display mode radio button with this text.</summary>
+    public static void DisplayMode(RhinoDoc doc, string text) => All<RadioButton>(Panel(doc)).First(r => r.Text == text).Checked = true;
 
     private static IEnumerable<T> All<T>(Control control) where T : Control
     {
@@ -43,9 +44,7 @@ internal static class Ui
             yield break;
         }
 
-        var children = container is Eto.Forms.Panel { Content: { } content } && container is not StackLayout and not DynamicLayout
-            ? new[] { content }
-            : container.Controls;
+        var children = container is Eto.Forms.Panel { Content: { } content } ? new[] { content } : container.Controls;
         foreach (var child in children)
         {
             foreach (var found in All<T>(child))

@@ -17,7 +17,7 @@ public sealed class HeadlessPlatform : Platform
     private HeadlessPlatform()
     {
         var handlerInterfaces = typeof(Widget).Assembly.GetTypes()
-            .Where(t => t.IsInterface && t.Name == "IHandler" && typeof(Widget.IHandler).IsAssignableFrom(t));
+            .Where(t => t.IsInterface && t.Name == "IHandler" && !t.ContainsGenericParameters);
         foreach (var type in handlerInterfaces)
         {
             Add(type, () => HeadlessHandler.Create(type));
@@ -85,7 +85,11 @@ public sealed class HeadlessPlatform : Platform
         switch (control)
         {
             case Label label:
-                text.AppendLine($"{indent}{label.Text}");
+                if (!string.IsNullOrEmpty(label.Text))
+                {
+                    text.AppendLine($"{indent}{label.Text}");
+                }
+
                 return;
             case Button button:
                 text.AppendLine($"{indent}[{button.Text}]{(button.Enabled ? string.Empty : " (disabled)")}");
@@ -106,10 +110,17 @@ public sealed class HeadlessPlatform : Platform
             case TableLayout table:
                 foreach (var row in table.Rows)
                 {
+                    // A row of one-line cells is one line; a row holding more is written cell by cell.
                     var cells = row.Cells.Select(cell => Describe(cell.Control).Trim()).Where(cell => cell.Length > 0).ToList();
-                    if (cells.Count > 0)
+                    if (cells.Count > 0 && cells.All(cell => !cell.Contains('\n')))
                     {
-                        text.AppendLine(indent + string.Join("  ", cells.Select(cell => cell.Replace(System.Environment.NewLine, " "))));
+                        text.AppendLine(indent + string.Join("  ", cells));
+                        continue;
+                    }
+
+                    foreach (var cell in row.Cells)
+                    {
+                        Describe(cell.Control, text, depth);
                     }
                 }
 
@@ -126,7 +137,7 @@ public sealed class HeadlessPlatform : Platform
 
     private static IEnumerable<Control> Children(Container container) => container switch
     {
-        Panel panel when panel.Content is not null && container is not StackLayout and not DynamicLayout => new[] { panel.Content },
+        Panel { Content: { } content } => new[] { content },
         _ => container.Controls,
     };
 
@@ -172,7 +183,7 @@ public sealed class HeadlessPlatform : Platform
             var name = method.Name;
             if (name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0)
             {
-                return Get(name[4..], method.ReturnType);
+                return Get(name[4..], method.ReturnType) ?? (method.ReturnType.IsValueType ? Default(method.ReturnType) : null);
             }
 
             if (name.StartsWith("set_", StringComparison.Ordinal) && args.Length == 1)
@@ -193,6 +204,15 @@ public sealed class HeadlessPlatform : Platform
                     {
                         _selectedRows.Add((int)args[0]!);
                         SelectionChanged();
+                    }
+
+                    return null;
+                case "OnPreLoad" or "OnLoad" or "OnLoadComplete" or "OnUnLoad":
+                    // A native container loads its children with it, as Eto's platforms do.
+                    var trigger = typeof(Control).GetMethod("Trigger" + name[2..], BindingFlags.Instance | BindingFlags.NonPublic);
+                    foreach (var child in (Widget as Container)?.Controls ?? Enumerable.Empty<Control>())
+                    {
+                        trigger?.Invoke(child, args);
                     }
 
                     return null;
@@ -218,6 +238,8 @@ public sealed class HeadlessPlatform : Platform
             {
                 case "SelectedRows":
                     return _selectedRows.ToArray();
+                case "VisualControls":
+                    return (Widget as Container)?.Controls ?? Enumerable.Empty<Control>();
                 case "SelectedItems":
                     var items = (_values.GetValueOrDefault("DataStore") as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
                     return _selectedRows.Where(row => row < items.Count).Select(row => items[row]).ToList();
@@ -238,7 +260,7 @@ public sealed class HeadlessPlatform : Platform
                 return -1;
             }
 
-            return Default(type);
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
 
         private void Set(string property, object? value)
@@ -274,6 +296,7 @@ public sealed class HeadlessPlatform : Platform
             method?.Invoke(widget, new object[] { EventArgs.Empty });
         }
 
+        /// <summary>What a call returns: a new widget from factory calls (fonts), else the type's default.</summary>
         private static object? Default(Type type)
         {
             if (type == typeof(void))

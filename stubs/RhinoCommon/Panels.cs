@@ -50,6 +50,7 @@ public static class Panels
                 ? constructor.Invoke(new object[] { doc.RuntimeSerialNumber })
                 : Activator.CreateInstance(registration.Type)!;
             Open[(panelId, doc.RuntimeSerialNumber)] = panel;
+            (panel as Eto.Forms.Control)?.AttachNative();
         }
 
         (panel as IPanel)?.PanelShown(doc.RuntimeSerialNumber, ShowPanelReason.Show);
