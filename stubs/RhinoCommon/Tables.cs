@@ -99,7 +99,7 @@ public sealed class LayerTable
 
     public int Count => _layers.Count;
 
-    public Layer this[int index] => _layers[index];
+    public Layer? this[int index] => FindIndex(index);
 
     public int Add(Layer layer)
     {
