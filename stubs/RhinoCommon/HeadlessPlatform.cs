@@ -202,6 +202,11 @@ public sealed class HeadlessPlatform : Platform
                 case "SelectRow":
                     if (!_selectedRows.Contains((int)args[0]!))
                     {
+                        if (!(bool)Get("AllowMultipleSelection", typeof(bool))!)
+                        {
+                            _selectedRows.Clear();
+                        }
+
                         _selectedRows.Add((int)args[0]!);
                         SelectionChanged();
                     }

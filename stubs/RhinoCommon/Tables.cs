@@ -26,11 +26,11 @@ public sealed class ObjectTable
     public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings)
         => _objects.Where(settings.Includes).ToList();
 
-    /// <summary>Replaces the object's geometry: a new object with the same id and attributes takes its place.</summary>
+    /// <summary>Replaces the geometry of an object that isn't locked: a new object with the same id and attributes takes its place.</summary>
     public bool Replace(Guid objectId, GeometryBase geometry, bool quiet)
     {
         var old = FindId(objectId);
-        if (old is null || geometry is null)
+        if (old is null || geometry is null || old.Attributes.Mode == ObjectMode.Locked)
         {
             return false;
         }

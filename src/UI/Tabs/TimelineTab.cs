@@ -710,14 +710,14 @@ namespace RhinoGit.UI.Tabs
                 Rhino.RhinoApp.WriteLine("RhinoGit: " + detail);
             }
 
+            // Refresh reloads from the first page, so rows loaded with Load more are dropped after
+            // a revert. It runs first so that its own status does not replace the result.
+            Refresh();
             // Cancel is not an error, so a cancelled revert shows its message in normal colour.
             SetStatus(
                 statusText,
                 isError: result.CommandResult != Rhino.Commands.Result.Success
                     && result.CommandResult != Rhino.Commands.Result.Cancel);
-            // Refresh reloads from the first page, so rows loaded with Load more are dropped after
-            // a revert.
-            Refresh();
         }
 
         private static string BuildPlainConfirmationText(
