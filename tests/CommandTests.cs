@@ -14,6 +14,9 @@ public sealed class CommandTests : HostTest
         Assert.Equal(LoadReturnCode.Success, LoadResult);
         Assert.True(Plugin.IsEventCollectorSubscribed);
         Assert.Contains(RhinoGitPanel.PanelId, Panels.RegisteredPanelIds);
+
+        RhinoHost.Shutdown();
+        Assert.False(Plugin.IsEventCollectorSubscribed);
     }
 
     [Fact]

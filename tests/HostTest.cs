@@ -62,6 +62,21 @@ public abstract class HostTest : IDisposable
         return _commandLine.ToString()[start..];
     }
 
+    /// <summary>A saved, initialized document with one box recorded once per size: added, then scaled.</summary>
+    protected (RhinoDoc Doc, Guid Id) BoxWithVersions(params double[] sizes)
+    {
+        var doc = OpenSaved();
+        Run("RhinoGitInit");
+        Guid id = Guid.Empty;
+        Edit("Box", d => id = d.Objects.Add(Box(sizes[0])));
+        foreach (var size in sizes.Skip(1))
+        {
+            Edit("Scale", d => d.Objects.Replace(id, Box(size), quiet: true));
+        }
+
+        return (doc, id);
+    }
+
     protected static Brep Box(double size, double x = 0)
         => Brep.CreateFromBox(new BoundingBox(new Point3d(x, 0, 0), new Point3d(x + size, size, size)));
 

@@ -133,18 +133,4 @@ public sealed class ObjectHistoryTests : HostTest
         Assert.False(Plugin.RevertService.TryGetRestorableVersions(RhinoDoc.Open(null), pid, 10, out _, out var error));
         Assert.Contains("saved .3dm", error);
     }
-
-    private (RhinoDoc Doc, Guid Id) BoxWithVersions(params double[] sizes)
-    {
-        var doc = OpenSaved();
-        Run("RhinoGitInit");
-        Guid id = Guid.Empty;
-        Edit("Box", d => id = d.Objects.Add(Box(sizes[0])));
-        foreach (var size in sizes.Skip(1))
-        {
-            Edit("Scale", d => d.Objects.Replace(id, Box(size), quiet: true));
-        }
-
-        return (doc, id);
-    }
 }

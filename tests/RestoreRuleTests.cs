@@ -94,7 +94,7 @@ public sealed class RestoreRuleTests : HostTest
     [Fact]
     public void PreviewCountsTheVersionsARestoreWouldOverwrite()
     {
-        var (doc, id, history) = BoxWithVersions(2, 4, 6);
+        var (doc, id, history) = BoxHistory(2, 4, 6);
         var obj = doc.Objects.FindId(id)!;
         var revert = Plugin.RevertService;
 
@@ -108,7 +108,7 @@ public sealed class RestoreRuleTests : HostTest
     [Fact]
     public void RevertObjectRefusesWhatItCannotRestore()
     {
-        var (doc, id, history) = BoxWithVersions(2, 4);
+        var (doc, id, history) = BoxHistory(2, 4);
         var revert = Plugin.RevertService;
         Guid other = Guid.Empty;
         Edit("Box", d => other = d.Objects.Add(Box(1, x: 5)));
@@ -134,17 +134,9 @@ public sealed class RestoreRuleTests : HostTest
         Assert.Equal(4, doc.Objects.FindId(id)!.Geometry.GetBoundingBox(true).Max.X);
     }
 
-    private (RhinoDoc Doc, Guid Id, IReadOnlyList<ObjectHistoryEntry> History) BoxWithVersions(params double[] sizes)
+    private (RhinoDoc Doc, Guid Id, IReadOnlyList<ObjectHistoryEntry> History) BoxHistory(params double[] sizes)
     {
-        var doc = OpenSaved();
-        Run("RhinoGitInit");
-        Guid id = Guid.Empty;
-        Edit("Box", d => id = d.Objects.Add(Box(sizes[0])));
-        foreach (var size in sizes.Skip(1))
-        {
-            Edit("Scale", d => d.Objects.Replace(id, Box(size), quiet: true));
-        }
-
+        var (doc, id) = BoxWithVersions(sizes);
         var pid = doc.Objects.FindId(id)!.Attributes.GetUserString(RhinoGitUserStrings.PersistentId);
         return (doc, id, Plugin.SqliteStore.GetObjectHistory(PathsOf(doc), pid));
     }

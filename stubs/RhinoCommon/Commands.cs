@@ -15,11 +15,9 @@ public enum RunMode
     Scripted = 1,
 }
 
-public sealed class CommandEventArgs(string commandEnglishName, RhinoDoc document, Result commandResult) : EventArgs
+public sealed class CommandEventArgs(string commandEnglishName, Result commandResult) : EventArgs
 {
     public string CommandEnglishName { get; } = commandEnglishName;
-
-    public RhinoDoc Document { get; } = document;
 
     public Result CommandResult { get; } = commandResult;
 }
@@ -37,7 +35,7 @@ public abstract class Command
     /// <summary>Raises BeginCommand, runs the command and raises EndCommand with its result.</summary>
     internal Result Run(RhinoDoc doc, RunMode mode)
     {
-        BeginCommand?.Invoke(this, new CommandEventArgs(EnglishName, doc, Result.Success));
+        BeginCommand?.Invoke(this, new CommandEventArgs(EnglishName, Result.Success));
         var result = Result.Failure;
         try
         {
@@ -45,7 +43,7 @@ public abstract class Command
         }
         finally
         {
-            EndCommand?.Invoke(this, new CommandEventArgs(EnglishName, doc, result));
+            EndCommand?.Invoke(this, new CommandEventArgs(EnglishName, result));
         }
 
         return result;

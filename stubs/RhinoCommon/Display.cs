@@ -78,9 +78,9 @@ public abstract class DisplayConduit
 
 public class CalculateBoundingBoxEventArgs : EventArgs
 {
-    public BoundingBox BoundingBox { get; private set; } = BoundingBox.Empty;
+    private BoundingBox _box = BoundingBox.Empty;
 
-    public void IncludeBoundingBox(BoundingBox box) => BoundingBox = BoundingBox.Union(BoundingBox, box);
+    public void IncludeBoundingBox(BoundingBox box) => _box = BoundingBox.Union(_box, box);
 }
 
 public class CullObjectEventArgs(RhinoObject rhinoObject) : EventArgs

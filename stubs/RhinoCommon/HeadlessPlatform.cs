@@ -26,8 +26,6 @@ public sealed class HeadlessPlatform : Platform
 
     public override string ID => "Headless";
 
-    public override bool IsDesktop => true;
-
     /// <summary>The message boxes shown so far: caption and text.</summary>
     public static List<(string Caption, string Text)> MessageBoxes { get; } = new();
 

@@ -13,7 +13,6 @@ public enum PanelType
 public enum ShowPanelReason
 {
     Show = 0,
-    ShowOnDeactivate = 1,
 }
 
 public interface IPanel

@@ -82,11 +82,11 @@ public sealed class RhinoDoc
     internal void RaiseReplace(RhinoObject oldObject, RhinoObject newObject)
         => ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this, oldObject, newObject));
 
-    internal void RaiseModifyAttributes(RhinoObject obj, ObjectAttributes oldAttributes)
-        => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, obj, oldAttributes));
+    internal void RaiseModifyAttributes(RhinoObject obj)
+        => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, obj));
 
     internal void RaiseSelection(RhinoObject obj, bool selected)
-        => (selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, selected, obj));
+        => (selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs());
 
-    internal void RaiseDeselectAll(int count) => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));
+    internal void RaiseDeselectAll() => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs());
 }

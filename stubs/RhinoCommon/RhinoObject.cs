@@ -25,7 +25,7 @@ public class RhinoObject
 
     public ObjectType ObjectType => Geometry.ObjectType;
 
-    public bool IsDeleted { get; internal set; }
+    internal bool IsDeleted { get; set; }
 
     /// <summary>0 when not selected, 1 when selected.</summary>
     public int IsSelected(bool checkSubObjects) => _selected ? 1 : 0;
@@ -88,8 +88,6 @@ public class RhinoObjectEventArgs(RhinoDoc document, RhinoObject theObject) : Ev
     public RhinoDoc Document { get; } = document;
 
     public RhinoObject TheObject { get; } = theObject;
-
-    public Guid ObjectId => TheObject.Id;
 }
 
 public class RhinoReplaceObjectEventArgs(RhinoDoc document, RhinoObject oldObject, RhinoObject newObject) : EventArgs
@@ -99,33 +97,19 @@ public class RhinoReplaceObjectEventArgs(RhinoDoc document, RhinoObject oldObjec
     public RhinoObject OldRhinoObject { get; } = oldObject;
 
     public RhinoObject NewRhinoObject { get; } = newObject;
-
-    public Guid ObjectId => NewRhinoObject.Id;
 }
 
-public class RhinoModifyObjectAttributesEventArgs(RhinoDoc document, RhinoObject rhinoObject, ObjectAttributes oldAttributes) : EventArgs
+public class RhinoModifyObjectAttributesEventArgs(RhinoDoc document, RhinoObject rhinoObject) : EventArgs
 {
     public RhinoDoc Document { get; } = document;
 
     public RhinoObject RhinoObject { get; } = rhinoObject;
-
-    public ObjectAttributes OldAttributes { get; } = oldAttributes;
-
-    public ObjectAttributes NewAttributes => RhinoObject.Attributes;
 }
 
-public class RhinoObjectSelectionEventArgs(RhinoDoc document, bool selected, RhinoObject rhinoObject) : EventArgs
+public class RhinoObjectSelectionEventArgs : EventArgs
 {
-    public RhinoDoc Document { get; } = document;
-
-    public bool Selected { get; } = selected;
-
-    public RhinoObject[] RhinoObjects { get; } = { rhinoObject };
 }
 
-public class RhinoDeselectAllObjectsEventArgs(RhinoDoc document, int objectCount) : EventArgs
+public class RhinoDeselectAllObjectsEventArgs : EventArgs
 {
-    public RhinoDoc Document { get; } = document;
-
-    public int ObjectCount { get; } = objectCount;
 }

@@ -51,9 +51,8 @@ public sealed class ObjectTable
             return false;
         }
 
-        var oldAttributes = obj.Attributes;
         obj.Attributes = newAttributes.Duplicate();
-        _doc.RaiseModifyAttributes(obj, oldAttributes);
+        _doc.RaiseModifyAttributes(obj);
         return true;
     }
 
@@ -86,7 +85,7 @@ public sealed class ObjectTable
     public int UnselectAll()
     {
         var count = _objects.Count(obj => obj.Unselect());
-        _doc.RaiseDeselectAll(count);
+        _doc.RaiseDeselectAll();
         return count;
     }
 }
@@ -126,16 +125,12 @@ public sealed class MaterialTable
 {
     private readonly List<Material> _materials = new();
 
-    public int Count => _materials.Count;
-
     public Material? FindIndex(int index) => index >= 0 && index < _materials.Count ? _materials[index] : null;
 }
 
 public sealed class LinetypeTable
 {
     private readonly List<Linetype> _linetypes = new();
-
-    public int Count => _linetypes.Count;
 
     public Linetype? FindIndex(int index) => index >= 0 && index < _linetypes.Count ? _linetypes[index] : null;
 }
@@ -147,14 +142,11 @@ public sealed class ViewTable
 
     internal ViewTable(RhinoDoc doc) => _doc = doc;
 
-    public int RedrawCount { get; private set; }
-
     /// <summary>What the last redraw put on the text screen.</summary>
     public string Screen { get; private set; } = string.Empty;
 
     public void Redraw()
     {
-        RedrawCount++;
         var objects = _doc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true });
         Screen = DisplayConduit.DrawFrame(objects);
     }
