@@ -25,7 +25,7 @@ public abstract class HostTest : IDisposable
         LoadResult = RhinoHost.LoadPlugIn(typeof(RhinoGitPlugin).Assembly, out var message);
         LoadMessage = message;
         Folder = Directory.CreateTempSubdirectory("rhinogit-tests-").FullName;
-        Command.EndCommand += (_, e) => LastResult = e.CommandResult;
+        Command.EndCommand += OnEndCommand;
     }
 
     protected LoadReturnCode LoadResult { get; }
@@ -35,6 +35,8 @@ public abstract class HostTest : IDisposable
     protected string Folder { get; }
 
     protected Result? LastResult { get; private set; }
+
+    private void OnEndCommand(object? sender, CommandEventArgs e) => LastResult = e.CommandResult;
 
     protected static RhinoGitPlugin Plugin => RhinoGitPlugin.Instance!;
 
@@ -82,6 +84,7 @@ public abstract class HostTest : IDisposable
 
     public void Dispose()
     {
+        Command.EndCommand -= OnEndCommand;
         RhinoHost.Shutdown();
         Console.SetOut(_previousOut);
         try

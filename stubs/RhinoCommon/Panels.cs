@@ -34,24 +34,20 @@ public static class Panels
     public static void RegisterPanel(PlugIn plugin, Type panelType, string caption, System.Drawing.Icon icon, PanelType panelStyle)
         => Registered[panelType.GUID] = (panelType, caption, icon);
 
-    /// <summary>Creates the panel for the active document on first open and calls PanelShown.</summary>
+    /// <summary>Creates the panel for the active document and shows it (PanelShown); an open panel stays as it is.</summary>
     public static void OpenPanel(Guid panelId)
     {
         var doc = RhinoDoc.ActiveDoc;
-        if (doc is null || !Registered.TryGetValue(panelId, out var registration))
+        if (doc is null || !Registered.TryGetValue(panelId, out var registration) || Open.ContainsKey((panelId, doc.RuntimeSerialNumber)))
         {
             return;
         }
 
-        if (!Open.TryGetValue((panelId, doc.RuntimeSerialNumber), out var panel))
-        {
-            panel = registration.Type.GetConstructor(new[] { typeof(uint) }) is { } constructor
-                ? constructor.Invoke(new object[] { doc.RuntimeSerialNumber })
-                : Activator.CreateInstance(registration.Type)!;
-            Open[(panelId, doc.RuntimeSerialNumber)] = panel;
-            (panel as Eto.Forms.Control)?.AttachNative();
-        }
-
+        var panel = registration.Type.GetConstructor(new[] { typeof(uint) }) is { } constructor
+            ? constructor.Invoke(new object[] { doc.RuntimeSerialNumber })
+            : Activator.CreateInstance(registration.Type)!;
+        Open[(panelId, doc.RuntimeSerialNumber)] = panel;
+        (panel as Eto.Forms.Control)?.AttachNative();
         (panel as IPanel)?.PanelShown(doc.RuntimeSerialNumber, ShowPanelReason.Show);
     }
 
