@@ -156,7 +156,6 @@ public sealed class HeadlessPlatform : Platform
     public class HeadlessHandler : DispatchProxy
     {
         private static readonly HashSet<string> TrueByDefault = new() { "Enabled", "Visible" };
-        private static readonly HashSet<string> MinusOneByDefault = new() { "SelectedIndex", "SelectedRow" };
         private readonly Dictionary<string, object?> _values = new();
         private readonly List<int> _selectedRows = new();
         private Type _interface = typeof(Widget.IHandler);
@@ -258,7 +257,7 @@ public sealed class HeadlessPlatform : Platform
                 return true;
             }
 
-            if (MinusOneByDefault.Contains(property) && type == typeof(int))
+            if (property == "SelectedIndex" && type == typeof(int))
             {
                 return -1;
             }
@@ -268,14 +267,6 @@ public sealed class HeadlessPlatform : Platform
 
         private void Set(string property, object? value)
         {
-            if (property == "SelectedRows")
-            {
-                _selectedRows.Clear();
-                _selectedRows.AddRange((value as IEnumerable<int>) ?? Array.Empty<int>());
-                SelectionChanged();
-                return;
-            }
-
             var changed = !Equals(Get(property, typeof(object)), value);
             _values[property] = value;
             if (property == "DataStore" && _selectedRows.Count > 0)
