@@ -22,15 +22,12 @@ public abstract class HostTest : IDisposable
     {
         Console.SetOut(_commandLine);
         RhinoHost.Start();
-        LoadResult = RhinoHost.LoadPlugIn(typeof(RhinoGitPlugin).Assembly, out var message);
-        LoadMessage = message;
+        LoadResult = RhinoHost.LoadPlugIn(typeof(RhinoGitPlugin).Assembly, out _);
         Folder = Directory.CreateTempSubdirectory("rhinogit-tests-").FullName;
         Command.EndCommand += OnEndCommand;
     }
 
     protected LoadReturnCode LoadResult { get; }
-
-    protected string LoadMessage { get; }
 
     protected string Folder { get; }
 
@@ -45,22 +42,19 @@ public abstract class HostTest : IDisposable
     protected static RhinoGitPaths PathsOf(RhinoDoc doc) => RhinoGitPaths.ForDocument(doc.Path!);
 
     /// <summary>Runs a command as typed on the command line and returns what it printed.</summary>
-    protected string Run(string script)
-    {
-        var start = _commandLine.GetStringBuilder().Length;
-        RhinoApp.RunScript(script, false);
-        return _commandLine.ToString()[start..];
-    }
+    protected string Run(string script) => Printed(() => RhinoApp.RunScript(script, false));
 
     /// <summary>Runs a user command of the host (Box, Move, BooleanUnion...) that makes the given edits.</summary>
-    protected string Edit(string commandName, Action<RhinoDoc> edits)
+    protected string Edit(string commandName, Action<RhinoDoc> edits) => Printed(() => RhinoHost.RunCommand(commandName, doc =>
+    {
+        edits(doc);
+        return Result.Success;
+    }));
+
+    private string Printed(Action action)
     {
         var start = _commandLine.GetStringBuilder().Length;
-        RhinoHost.RunCommand(commandName, doc =>
-        {
-            edits(doc);
-            return Result.Success;
-        });
+        action();
         return _commandLine.ToString()[start..];
     }
 

@@ -16,8 +16,8 @@ internal static class Ui
 
     public static CheckBox CheckBox(RhinoDoc doc, string textStart) => All<CheckBox>(Panel(doc)).First(c => c.Text.StartsWith(textStart, StringComparison.Ordinal));
 
-    /// <summary>The grids of the visible tab, top first.</summary>
-    public static GridView Grid(RhinoDoc doc, int index = 0) => All<GridView>(Panel(doc)).ElementAt(index);
+    /// <summary>The top grid of the visible tab.</summary>
+    public static GridView Grid(RhinoDoc doc) => All<GridView>(Panel(doc)).First();
 
     /// <summary>Clicks the display mode radio button with this text.</summary>
     public static void DisplayMode(RhinoDoc doc, string text) => All<RadioButton>(Panel(doc)).First(r => r.Text == text).Checked = true;

@@ -76,11 +76,12 @@ public abstract class DisplayConduit
     }
 }
 
+/// <summary>There is no camera to fit to the box, so it is not kept.</summary>
 public class CalculateBoundingBoxEventArgs : EventArgs
 {
-    private BoundingBox _box = BoundingBox.Empty;
-
-    public void IncludeBoundingBox(BoundingBox box) => _box = BoundingBox.Union(_box, box);
+    public void IncludeBoundingBox(BoundingBox box)
+    {
+    }
 }
 
 public class CullObjectEventArgs(RhinoObject rhinoObject) : EventArgs

@@ -305,11 +305,6 @@ public sealed class HeadlessPlatform : Platform
                 return constructor?.Invoke(new[] { Create(handlerType!) });
             }
 
-            if (type == typeof(string))
-            {
-                return null;
-            }
-
             return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
     }

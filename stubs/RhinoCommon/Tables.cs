@@ -98,7 +98,7 @@ public sealed class LayerTable
 
     public int Count => _layers.Count;
 
-    public Layer? this[int index] => FindIndex(index);
+    public Layer? this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : null;
 
     public int Add(Layer layer)
     {
@@ -106,8 +106,6 @@ public sealed class LayerTable
         _layers.Add(layer);
         return layer.Index;
     }
-
-    public Layer? FindIndex(int index) => index >= 0 && index < _layers.Count ? _layers[index] : null;
 
     public int Find(string layerName, bool ignoreDeletedLayers)
         => _layers.FindIndex(layer => string.Equals(layer.Name, layerName, StringComparison.OrdinalIgnoreCase));
