@@ -1,4 +1,5 @@
 using Eto.Forms;
+using Microsoft.Data.Sqlite;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -155,6 +156,37 @@ public sealed class TimelineTests : HostTest
         Assert.Contains("Rolled back 1 object(s).", result.Message);
         Assert.Equal((2, 4), (MaxX(doc, a), MaxX(doc, b)));
         Assert.Equal(commitsBefore, Plugin.SqliteStore.GetRecentCommits(PathsOf(doc)).Count);
+    }
+
+    [Fact]
+    public void ACommitThatFailsAfterARevertPutsEveryObjectBack()
+    {
+        var doc = OpenSaved();
+        Run("RhinoGitInit");
+        var (a, b, c) = ThreeCommits(doc);
+        var scale = Plugin.SqliteStore.GetRecentCommits(PathsOf(doc))[1].Id;
+        Guid union = Guid.Empty;
+        Edit("BooleanUnion", d =>
+        {
+            d.Objects.Delete(a, quiet: true);
+            d.Objects.Delete(b, quiet: true);
+            union = d.Objects.Add(Box(5));
+        });
+        using (var connection = new SqliteConnection($"Data Source={PathsOf(doc).DatabasePath}"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TRIGGER disk_full BEFORE INSERT ON commits BEGIN SELECT RAISE(ABORT, 'disk full'); END;";
+            command.ExecuteNonQuery();
+        }
+
+        // Both changes of Scale land on the union: one through its own id, one through lineage.
+        var result = Plugin.RevertService.RevertCommit(doc, scale, RevertCommitConflictPolicy.Force, deleteAddedObjects: true);
+
+        Assert.Equal(Result.Failure, result.CommandResult);
+        Assert.Contains("Commit persistence failed after applying revert: ", result.Message);
+        Assert.Equal(5, MaxX(doc, union));
+        Assert.Equal(10, MaxX(doc, c));
     }
 
     [Fact]

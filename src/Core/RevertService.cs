@@ -759,7 +759,9 @@ public sealed class RevertService : IRevertService
             {
                 try
                 {
-                    var obj = doc.Objects.FindId(added.LiveObjectId);
+                    // FindId does not find deleted objects, so the deleted one is looked up in the list.
+                    var obj = doc.Objects.GetObjectList(new ObjectEnumeratorSettings { DeletedObjects = true, HiddenObjects = true })
+                        .FirstOrDefault(candidate => candidate.Id == added.LiveObjectId);
                     if (obj is not null)
                     {
                         doc.Objects.Undelete(obj);
@@ -934,8 +936,8 @@ public sealed class RevertService : IRevertService
 
     private void RollbackApplied(RhinoDoc doc, List<RevertPlan> plans, List<Guid> appliedIds)
     {
-        // ToDictionary throws if two plans target the same live object id.
-        var byId = plans.ToDictionary(plan => plan.LiveObjectId);
+        // Two plans can target the same live object through lineage; both hold the same original.
+        var byId = plans.DistinctBy(plan => plan.LiveObjectId).ToDictionary(plan => plan.LiveObjectId);
         foreach (var id in appliedIds)
         {
             if (!byId.TryGetValue(id, out var plan))
