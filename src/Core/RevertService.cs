@@ -614,7 +614,7 @@ public sealed class RevertService : IRevertService
         List<string> details)
     {
         // Only the ids that were applied successfully are tracked, so a rollback touches just
-        // those objects.
+        // those objects and the one whose apply failed.
         var appliedRestoreIds = new List<Guid>();
         try
         {
@@ -622,7 +622,9 @@ public sealed class RevertService : IRevertService
             {
                 if (!TryApplySnapshot(doc, plan.LiveObjectId, plan.RestoredGeometry, plan.RestoredAttributes, out var applyError))
                 {
-                    RollbackApplied(doc, selectedPlans, appliedRestoreIds);
+                    // The failed object may be partly applied (geometry replaced, attributes
+                    // rejected), so it is put back with the others.
+                    RollbackApplied(doc, selectedPlans, appliedRestoreIds.Append(plan.LiveObjectId).ToList());
                     var message = $"Revert aborted: {applyError ?? $"failed to apply snapshot for {ShortId(plan.PersistentId)}"}. Rolled back {appliedRestoreIds.Count} object(s).";
                     // On failure, every object that was selected is reported as not changed,
                     // because everything applied has been rolled back.
