@@ -63,6 +63,24 @@ public sealed class RecordingTests : HostTest
         Assert.False(Directory.Exists(PathsOf(doc).RepositoryDirectory));
     }
 
+    [Fact]
+    public void EditsOfAClosedDocumentAreNotCommittedIntoAnother()
+    {
+        var other = OpenSaved("other.3dm");
+        Run("RhinoGitInit");
+        other.Close();
+        OpenSaved();
+
+        // Open as on Windows: the document the command began in closes and the file is read into a new one.
+        Edit("Open", d =>
+        {
+            d.Close();
+            RhinoDoc.Open(other.Path).Objects.Add(Box(1));
+        });
+
+        Assert.Empty(Plugin.SqliteStore.GetRecentCommits(PathsOf(other)));
+    }
+
     private static ObjectAttributes Renamed(RhinoObject obj, string name)
     {
         var attributes = obj.Attributes.Duplicate();

@@ -716,9 +716,10 @@ public sealed class EventCollector : IDisposable
             types: new[] { typeof(uint) },
             modifiers: null);
 
-        // The method is looked up at run time; if it is not found or returns null this falls back
-        // to the active document, which may not be the session's document.
-        return method?.Invoke(null, new object[] { runtimeSerialNumber }) as RhinoDoc ?? RhinoDoc.ActiveDoc;
+        // The method is looked up at run time; if it is not found this falls back to the active
+        // document, which is taken only when it is the session's document, so a closed one gives null.
+        var doc = method?.Invoke(null, new object[] { runtimeSerialNumber }) as RhinoDoc ?? RhinoDoc.ActiveDoc;
+        return doc?.RuntimeSerialNumber == runtimeSerialNumber ? doc : null;
     }
 
     internal static bool IsPureChangeGroup(IReadOnlyList<PendingChange> group, string changeType)

@@ -60,6 +60,13 @@ public sealed class RhinoDoc
         return doc;
     }
 
+    /// <summary>Closes the document; the last other open document becomes the active one.</summary>
+    public void Close()
+    {
+        OpenDocuments.Remove(this);
+        ActiveDoc = OpenDocuments.LastOrDefault();
+    }
+
     public static RhinoDoc? FromRuntimeSerialNumber(uint serialNumber)
         => OpenDocuments.FirstOrDefault(doc => doc.RuntimeSerialNumber == serialNumber);
 
