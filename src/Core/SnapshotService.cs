@@ -802,7 +802,15 @@ public sealed class SnapshotService : ISnapshotService
                 candidate.GetIndexParameters().Length == 1 &&
                 candidate.GetIndexParameters()[0].ParameterType == typeof(int));
 
-        return indexer?.GetValue(target, new object[] { index }) as T;
+        // The host's indexer throws for an index past the table's end, which counts as not found.
+        try
+        {
+            return indexer?.GetValue(target, new object[] { index }) as T;
+        }
+        catch (TargetInvocationException)
+        {
+            return null;
+        }
     }
 
     private static bool TryParseEnum<TEnum>(string? value, out TEnum result) where TEnum : struct, Enum

@@ -98,7 +98,8 @@ public sealed class LayerTable
 
     public int Count => _layers.Count;
 
-    public Layer? this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : null;
+    /// <summary>As in the host, an index outside the table throws.</summary>
+    public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : throw new IndexOutOfRangeException();
 
     public int Add(Layer layer)
     {
