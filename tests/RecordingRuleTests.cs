@@ -19,6 +19,8 @@ public sealed class RecordingRuleTests : HostTest
         var deleteThenAdd = normalizer.Normalize(new[] { Raw("deleted", 0, before: A), Raw("added", 1, after: B) }).Single();
         Assert.Equal(("replaced", B, A, B), (deleteThenAdd.ChangeType, deleteThenAdd.RhinoObjectId, deleteThenAdd.BeforeRhinoObjectId, deleteThenAdd.AfterRhinoObjectId));
         Assert.Empty(normalizer.Normalize(new[] { Raw("added", 0, after: A), Raw("deleted", 1, before: A) }));
+        Assert.Equal("added", normalizer.Normalize(new[] { Raw("added", 0, after: A), Raw("deleted", 1, before: A), Raw("added", 2, after: B) }).Single().ChangeType);
+        Assert.Equal("deleted", normalizer.Normalize(new[] { Raw("deleted", 0, before: A), Raw("added", 1, after: B), Raw("deleted", 2, before: B) }).Single().ChangeType);
         var chain = normalizer.Normalize(new[] { Raw("replaced", 1, before: B, after: C), Raw("replaced", 0, before: A, after: B), Raw("deleted", 2, before: C) }).Single();
         Assert.Equal(("replaced", A, C), (chain.ChangeType, chain.BeforeRhinoObjectId, chain.AfterRhinoObjectId));
         Assert.Equal("replaced", normalizer.Normalize(new[] { Raw("deleted", 0), Raw("undeleted", 1) }).Single().ChangeType);

@@ -35,20 +35,30 @@ public sealed class PendingChangeNormalizer
             bool hasModified = ordered.Any(c => c.ChangeType == "attributes_modified");
             bool hasUndelete = ordered.Any(c => c.ChangeType == "undeleted");
 
-            // Delete then add becomes replaced; add then delete means the object came and went, so
-            // the group emits nothing.
+            // The first delete or add tells whether the object existed before, the last whether it
+            // exists after: delete then add becomes replaced, delete..delete deleted, add..add added,
+            // and add then delete means the object came and went, so the group emits nothing.
             if (hasAdded && hasDeleted && !hasReplaced && !hasUndelete)
             {
                 int deletedIndex = ordered.FindIndex(c => c.ChangeType == "deleted");
                 int addedIndex = ordered.FindIndex(c => c.ChangeType == "added");
+                bool existsAfter = ordered.FindLastIndex(c => c.ChangeType == "added") > ordered.FindLastIndex(c => c.ChangeType == "deleted");
 
                 if (deletedIndex >= 0 && addedIndex >= 0 && deletedIndex < addedIndex)
                 {
                     result.Add(
                         MergeChange(
                             ordered,
-                            "replaced",
-                            $"{ordered.Count} raw event(s) normalized from delete/add to replaced"));
+                            existsAfter ? "replaced" : "deleted",
+                            $"{ordered.Count} raw event(s) normalized from delete/add to {(existsAfter ? "replaced" : "deleted")}"));
+                }
+                else if (existsAfter)
+                {
+                    result.Add(
+                        MergeChange(
+                            ordered,
+                            "added",
+                            $"{ordered.Count} raw event(s) normalized from add/delete to added"));
                 }
 
                 continue;
