@@ -1004,8 +1004,8 @@ public sealed class ObjectHistoryTab : Panel
     private void SetStatus(string message, bool isError = false, bool writeToCommandLine = false)
     {
         _statusLabel.Text = message;
-        // Passing default as the colour restores the label's normal text colour after an error.
-        _statusLabel.TextColor = isError ? ErrorColor : default;
+        // The system's control text colour restores the label's normal text colour after an error.
+        _statusLabel.TextColor = isError ? ErrorColor : SystemColors.ControlText;
 
         if (!writeToCommandLine) return;
 

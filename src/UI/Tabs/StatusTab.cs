@@ -375,9 +375,9 @@ public sealed class StatusTab : Panel
     private void SetStatus(string message, bool isError = false)
     {
         _statusLabel.Text = message;
-        // A non-error status uses default(Color) instead of a fixed color, and an error status
-        // uses the error red.
-        _statusLabel.TextColor = isError ? ErrorColor : default(Color);
+        // A non-error status uses the system's control text colour instead of a fixed color, and
+        // an error status uses the error red.
+        _statusLabel.TextColor = isError ? ErrorColor : SystemColors.ControlText;
     }
 
     private void SetHealthBanner(string headline, Color color)

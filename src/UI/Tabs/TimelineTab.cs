@@ -827,9 +827,9 @@ namespace RhinoGit.UI.Tabs
         private void SetStatus(string message, bool isError = false)
         {
             _statusLabel.Text = message;
-            // default(Color) restores the label's normal text colour when the status is not an
-            // error.
-            _statusLabel.TextColor = isError ? ErrorColor : default(Color);
+            // The system's control text colour restores the label's normal text colour when the
+            // status is not an error.
+            _statusLabel.TextColor = isError ? ErrorColor : SystemColors.ControlText;
             if (isError)
             {
                 // Errors are also echoed to the Rhino command line so they are kept after the
