@@ -186,9 +186,9 @@ public sealed class RevertService : IRevertService
             {
                 descendants = _sqliteStore.ResolveDescendantPersistentIds(paths, targetVersion.PersistentId, 16);
             }
-            catch
+            catch (Exception ex)
             {
-                descendants = Array.Empty<string>();
+                return Fail(Result.Failure, $"failed to resolve the lineage of {ShortId(targetVersion.PersistentId)}: {ex.Message}");
             }
 
             if (!descendants.Contains(persistentId, StringComparer.Ordinal))
