@@ -716,8 +716,8 @@ public sealed class EventCollector : IDisposable
             types: new[] { typeof(uint) },
             modifiers: null);
 
-        // The method is looked up at run time; if it is not found this falls back to the active
-        // document, which is taken only when it is the session's document, so a closed one gives null.
+        // The method is looked up at run time and the active document stands in when it is not
+        // found; either is taken only when it is the session's document, so a closed one gives null.
         var doc = method?.Invoke(null, new object[] { runtimeSerialNumber }) as RhinoDoc ?? RhinoDoc.ActiveDoc;
         return doc?.RuntimeSerialNumber == runtimeSerialNumber ? doc : null;
     }
