@@ -43,22 +43,16 @@ public sealed class PendingChangeNormalizer
                 int deletedIndex = ordered.FindIndex(c => c.ChangeType == "deleted");
                 int addedIndex = ordered.FindIndex(c => c.ChangeType == "added");
                 bool existsAfter = ordered.FindLastIndex(c => c.ChangeType == "added") > ordered.FindLastIndex(c => c.ChangeType == "deleted");
+                bool existedBefore = deletedIndex >= 0 && addedIndex >= 0 && deletedIndex < addedIndex;
+                string? netType = existedBefore ? (existsAfter ? "replaced" : "deleted") : (existsAfter ? "added" : null);
 
-                if (deletedIndex >= 0 && addedIndex >= 0 && deletedIndex < addedIndex)
+                if (netType is not null)
                 {
                     result.Add(
                         MergeChange(
                             ordered,
-                            existsAfter ? "replaced" : "deleted",
-                            $"{ordered.Count} raw event(s) normalized from delete/add to {(existsAfter ? "replaced" : "deleted")}"));
-                }
-                else if (existsAfter)
-                {
-                    result.Add(
-                        MergeChange(
-                            ordered,
-                            "added",
-                            $"{ordered.Count} raw event(s) normalized from add/delete to added"));
+                            netType,
+                            $"{ordered.Count} raw event(s) normalized from delete/add to {netType}"));
                 }
 
                 continue;
