@@ -12,7 +12,7 @@ using RhinoGit.Storage;
 namespace RhinoGit.Core;
 
 /// <summary>
-/// Phase 5.5 — GH-style commit diff preview. Activates a <see cref="DisplayConduit"/>
+/// GH-style commit diff preview. Activates a <see cref="DisplayConduit"/>
 /// that paints the commit's before/after geometry in red/blue. No visible objects
 /// are added or removed, so no undo record propagates and Ctrl+Z is unaffected.
 /// </summary>

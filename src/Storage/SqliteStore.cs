@@ -9,7 +9,7 @@ using RhinoGit.Models;
 namespace RhinoGit.Storage
 {
     /// <summary>
-    /// Writes and reads V0.1 commit rows.
+    /// Writes and reads commit rows.
     /// </summary>
     public sealed class SqliteStore : ISqliteStore
     {
