@@ -138,7 +138,7 @@ public sealed class ObjectHistoryTab : Panel
         {
             Text = "Columns: Time · Change · Command · Version · Content hash · Bounding box",
             Font = SystemFonts.Default(size: SystemFonts.Default().Size - 1),
-            TextColor = Color.FromArgb(120, 120, 120),
+            TextColor = MutedTextColor,
             Wrap = WrapMode.Word
         };
 
@@ -182,7 +182,7 @@ public sealed class ObjectHistoryTab : Panel
         {
             Text = "Semantic diff uses the next-newer row in the grid. Red and blue swatches mark before → after. Geometry metrics are derived from stored snapshots when blobs are available.",
             Font = SystemFonts.Default(size: SystemFonts.Default().Size - 1),
-            TextColor = Color.FromArgb(120, 120, 120),
+            TextColor = MutedTextColor,
             Wrap = WrapMode.Word
         };
 

@@ -201,7 +201,7 @@ namespace RhinoGit.UI.Tabs
 
             var layout = new DynamicLayout
             {
-                Padding = new Padding(12),
+                Padding = UiConstants.PanelPadding,
                 Spacing = new Size(8, 10)
             };
             layout.Add(top);
