@@ -57,19 +57,17 @@ public static class CrossObjectLineageHelper
 
         foreach (var pid in unpairedDeletePersistentIds)
         {
-            // Despite the name, the list holds every delete time for this id and its maximum is
-            // used.
-            var earliest = changes
+            var deleteTimes = changes
                 .Where(c => c.ChangeType == "deleted" && string.Equals(c.PersistentId, pid, StringComparison.Ordinal))
                 .Select(c => c.TimestampUtc)
                 .ToList();
 
-            if (earliest.Count == 0)
+            if (deleteTimes.Count == 0)
             {
                 continue;
             }
 
-            var latestForThisPid = earliest.Max();
+            var latestForThisPid = deleteTimes.Max();
             if (best is null || latestForThisPid > bestTime)
             {
                 best = pid;
@@ -102,18 +100,18 @@ public static class CrossObjectLineageHelper
         }
 
         // Every add time for the new object is collected, and the earliest one is the cutoff.
-        var firstAddForNew = changes
+        var addTimesForNew = changes
             .Where(c => c.ChangeType == "added" && string.Equals(c.PersistentId, newObjectPersistentIdBeforeRewrite, StringComparison.Ordinal))
             .Select(c => c.TimestampUtc)
             .ToList();
 
         // Without an add to compare against, the earliest delete is chosen instead.
-        if (firstAddForNew.Count == 0)
+        if (addTimesForNew.Count == 0)
         {
             return EarliestDeletePersistentId(changes, unpairedDeletePersistentIds);
         }
 
-        var minAddTime = firstAddForNew.Min();
+        var minAddTime = addTimesForNew.Min();
         string? best = null;
         DateTime bestTime = default;
 
@@ -159,17 +157,17 @@ public static class CrossObjectLineageHelper
 
         foreach (var pid in unpairedDeletePersistentIds)
         {
-            var earliest = changes
+            var deleteTimes = changes
                 .Where(c => c.ChangeType == "deleted" && string.Equals(c.PersistentId, pid, StringComparison.Ordinal))
                 .Select(c => c.TimestampUtc)
                 .ToList();
 
-            if (earliest.Count == 0)
+            if (deleteTimes.Count == 0)
             {
                 continue;
             }
 
-            var t = earliest.Min();
+            var t = deleteTimes.Min();
             if (best is null || t < bestTime)
             {
                 best = pid;
