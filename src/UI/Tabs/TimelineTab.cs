@@ -36,7 +36,7 @@ namespace RhinoGit.UI.Tabs
         private readonly RadioButtonList _displayModeSelector;
         private readonly Label _countLabel;
         private readonly Label _commitDetailHeaderLabel;
-        private readonly Control _legendLabel;
+        private readonly Control _legend;
         private readonly Panel _gridContainer;
         private readonly Panel _changesContainer;
 
@@ -101,7 +101,7 @@ namespace RhinoGit.UI.Tabs
                 Font = SystemFonts.Bold()
             };
 
-            _legendLabel = new RichTextLegend(BeforeColor, AfterColor);
+            _legend = new BeforeAfterLegend(BeforeColor, AfterColor);
 
             _changesGrid = new GridView
             {
@@ -176,7 +176,7 @@ namespace RhinoGit.UI.Tabs
                     _autoPreviewCheck,
                     _displayModeSelector,
                     new StackLayoutItem(null, expand: true),
-                    _legendLabel,
+                    _legend,
                     _revertCommitButton
                 }
             };
@@ -965,9 +965,9 @@ namespace RhinoGit.UI.Tabs
 
         // Color swatches in the action row so the user can map red -> before,
         // blue -> after without reading the Rhino viewport.
-        private sealed class RichTextLegend : StackLayout
+        private sealed class BeforeAfterLegend : StackLayout
         {
-            public RichTextLegend(Color before, Color after)
+            public BeforeAfterLegend(Color before, Color after)
             {
                 Orientation = Orientation.Horizontal;
                 Spacing = 4;
