@@ -208,9 +208,7 @@ public sealed class CommitDiffService : ICommitDiffService, IDisposable
             var payload = _blobStore.ReadPayload(paths, record.ObjectHash);
             // The attributes are a throwaway; only the restored geometry is kept, so nothing is
             // added to the document.
-            var attrs = new ObjectAttributes();
-            var result = _snapshotService.RestoreSnapshot(doc, payload, attrs);
-            return result.Geometry;
+            return _snapshotService.RestoreSnapshot(doc, payload, new ObjectAttributes()).Geometry;
         }
         catch (Exception ex)
         {

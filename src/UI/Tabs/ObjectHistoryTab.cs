@@ -888,8 +888,7 @@ public sealed class ObjectHistoryTab : Panel
 
         // Ancestor rows skip the newer-versions conflict check. Their confirmation is about
         // adopting another object's snapshot rather than about overwriting intermediate edits.
-        bool isAncestorRow = row.IsAncestor;
-        if (isAncestorRow)
+        if (row.IsAncestor)
         {
             // Confirm before the live object adopts an ancestor's snapshot.
             var confirm = MessageBox.Show(
@@ -948,7 +947,7 @@ public sealed class ObjectHistoryTab : Panel
             // An ancestor row carries the ancestor's persistent id, while the restore targets the
             // live object. The reload therefore has to use the live object's id, or the grid would
             // switch to showing the ancestor's history.
-            string refreshPersistentId = isAncestorRow ? targetPersistentId : row.Entry.PersistentId;
+            string refreshPersistentId = row.IsAncestor ? targetPersistentId : row.Entry.PersistentId;
 
             // Look the live object up again; fall back to a search by persistent id
             // when its id no longer maps to the expected persistent id.
