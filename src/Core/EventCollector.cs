@@ -152,7 +152,7 @@ public sealed class EventCollector : IDisposable
         // Only additions pass the lineage callback and command name, so the identity service can
         // report output-to-input edges into the open session.
         var persistentId = _identityService.EnsurePersistentId(doc, e.TheObject, reportLineage: ReportLineageEdge, commandName: _currentSession?.CommandName);
-        RecordChange(doc, new PendingChange("added", e.TheObject.Id, persistentId, _clock.UtcNow, null, e.TheObject.Id, $"Rhino AddRhinoObject"));
+        RecordChange(doc, new PendingChange("added", e.TheObject.Id, persistentId, _clock.UtcNow, null, e.TheObject.Id, "Rhino AddRhinoObject"));
     }
 
     /// <summary>
